@@ -214,7 +214,7 @@ internal static class Launch
         ClientInstallation installation = ClientDiscovery.Discover(ClientPathFile);
         if (installation == null && interactive)
         {
-            MessageBox.Show("没有找到网易云音乐桌面客户端。已检查已保存路径、当前用户的运行进程、注册表和常见安装目录。\n请点击“确定”后选择网易云安装目录中的 cloudmusic.exe；也可先安装 Windows 桌面版，再重新打开本程序。", "TouhouNCM · 自动检测", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(ClientDiscovery.MissingMessage, "TouhouNCM · 自动检测", MessageBoxButtons.OK, MessageBoxIcon.Information);
             installation = ChooseClient();
             if (installation == null) throw new OperationCanceledException();
         }
