@@ -93,4 +93,15 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(0, Run("--detach"));
         Assert.False(File.Exists(Path.Combine(state, "session.txt")));
     }
+
+    [Fact]
+    public void AnEvaluationThatFailedIsAnErrorAndOnlyAStringValueIsRead()
+    {
+        Func<string, Dictionary<string, object>> message = text => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
+        Assert.Equal("ready", Launch.ReadEvaluationResult(message("{\"id\":1,\"result\":{\"result\":{\"type\":\"string\",\"value\":\"ready\"}}}")));
+        Assert.Null(Launch.ReadEvaluationResult(message("{\"id\":1,\"result\":{\"result\":{\"type\":\"number\",\"value\":3}}}")));
+        Assert.Null(Launch.ReadEvaluationResult(message("{\"id\":1,\"result\":{\"result\":{\"type\":\"undefined\"}}}")));
+        Assert.Throws<InvalidOperationException>(() => Launch.ReadEvaluationResult(message("{\"id\":1,\"result\":{\"result\":{\"type\":\"object\"},\"exceptionDetails\":{}}}")));
+        Assert.Throws<InvalidOperationException>(() => Launch.ReadEvaluationResult(message("{\"id\":1,\"error\":{\"code\":-32000}}")));
+    }
 }

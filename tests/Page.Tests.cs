@@ -126,7 +126,8 @@ public sealed class PageTests : IDisposable
         Assert.True(SurfacePalette.Same(track.palette, again.palette));
 
         Func<Task<MiniSession.MiniTrack>> read = async () => json.Deserialize<MiniSession.MiniTrack>(await Eval("window.__vallatroImmersive.miniSnapshot('')"));
-        if (track.playing) await Eval("String(window.__vallatroImmersive.miniAction('play', 0))");
+        await Eval("String(window.__vallatroImmersive.miniAction('seek', 1000))");
+        if ((await read()).playing) await Eval("String(window.__vallatroImmersive.miniAction('play', 0))");
         Assert.False((await read()).playing);
         await Eval("String(window.__vallatroImmersive.miniAction('seek', 6500))");
         Assert.Equal(6500, (await read()).position);
@@ -141,7 +142,7 @@ public sealed class PageTests : IDisposable
     public async Task DesktopCaptionGivesTheLineItsWordsAndTranslationAndFollowsLock()
     {
         await Connect();
-        await Eval("String(window.__vallatroImmersive.miniAction('seek', 2500))");
+        await Eval("String(window.__vallatroImmersive.miniAction('seek', 1500))");
         string text = await Until("window.__vallatroImmersive.desktopCaption('')", value => value.Contains("\"settled\""));
         var state = json.Deserialize<DesktopCaptionState>(text);
         Assert.False(state.locked);
