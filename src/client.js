@@ -108,11 +108,10 @@
   const outcome = text => part('outcome').textContent = text;
 
   function request(item, settle) {
-    if (!session) return null;
+    if (!session) return;
     const entry = { ...item, id: session + ':' + (++counter), settle };
     queue.push(entry); pending.set(entry.id, entry);
     wake(session);
-    return entry;
   }
 
   // 角色测试: the track picks a character, whose portrait the native side reads from the exe.
@@ -211,8 +210,9 @@
       const position = element.currentTime * 1000, cues = lyrics.cues ? [...lyrics.cues] : [];
       let index = -1;
       cues.forEach((cue, i) => { if (cue.startTime * 1000 <= position) index = i; });
+      const colors = artworkOf(largest(meta))?.palette || defaultPalette;
       const look = { font: 'Microsoft YaHei UI', fontSize: 32, translationFontSize: 22, captionScale: 1, composition: 'stacked', lineMode: 2, alignment: 1,
-        color: [palette().accent, '#ffffff'], outline: ['#1a1a1a'], outlineEnabled: null, background: null, palette: palette() };
+        color: [colors.accent, '#ffffff'], outline: ['#1a1a1a'], outlineEnabled: null, background: null, palette: colors };
       if (element.seeking || element.readyState < 2 || index < 0) return JSON.stringify({ status: 'transient', identity, locked, ...look });
       const cue = cues[index], words = wordsOf(cue), next = cues[index + 1], startMs = cue.startTime * 1000, endMs = cue.endTime * 1000;
       const translated = [...(element.textTracks[1]?.cues || [])].find(item => item.startTime <= cue.startTime + 0.05 && item.endTime > cue.startTime);
