@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Security.Authentication;
 using System.Threading;
@@ -74,6 +75,7 @@ internal sealed class ReleaseUpdater : IDisposable
         public string state { get; set; }
         public string browser_download_url { get; set; }
         public long size { get; set; }
+        public string digest { get; set; }
     }
 
     sealed class Release
@@ -93,7 +95,7 @@ internal sealed class ReleaseUpdater : IDisposable
         readonly FileStream held;
         bool started;
 
-        internal Prepared(string path, string tag, Version expected, long size)
+        internal Prepared(string path, string tag, Version expected, long size, string digest)
         {
             Tag = tag;
             held = File.OpenRead(path);
@@ -102,6 +104,7 @@ internal sealed class ReleaseUpdater : IDisposable
                 FileVersionInfo info = FileVersionInfo.GetVersionInfo(path);
                 if (held.Length != size || (info.ProductName ?? "").Trim() != "TouhouNCM" ||
                     new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart) != expected) throw new InvalidDataException("安装包的产品名或版本与发布信息不符。");
+                using (SHA256 sha = SHA256.Create()) if (!string.Equals("sha256:" + BitConverter.ToString(sha.ComputeHash(held)).Replace("-", ""), digest, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("安装包校验值与发布信息不符。");
             }
             catch { held.Dispose(); throw; }
         }
@@ -254,7 +257,7 @@ internal sealed class ReleaseUpdater : IDisposable
                 }
             }
             token.ThrowIfCancellationRequested();
-            return new Prepared(path, release.tag_name, release.Version, asset.size);
+            return new Prepared(path, release.tag_name, release.Version, asset.size, asset.digest);
         }
         catch { DeleteFile(path); throw; }
     }

@@ -42,7 +42,7 @@ public sealed class UpdaterTests : IDisposable
         return new JavaScriptSerializer().Serialize(new
         {
             tag_name = tag, html_url = Releases + "tag/" + tag, draft = false, prerelease = false,
-            assets = new[] { new { name, state = "uploaded", size = installer.LongLength, browser_download_url = assetUrl ?? Releases + "download/" + tag + "/" + name } }
+            assets = new[] { new { name, state = "uploaded", size = installer.LongLength, digest = "sha256:" + BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(installer)).Replace("-", "").ToLowerInvariant(), browser_download_url = assetUrl ?? Releases + "download/" + tag + "/" + name } }
         });
     }
 
@@ -98,6 +98,14 @@ public sealed class UpdaterTests : IDisposable
         served.Routes[Releases + "download/v1.2.0/TouhouNCM-1.2.0-Setup-x64.exe"] = Answer(HttpStatusCode.OK, installer);
         await Assert.ThrowsAnyAsync<Exception>(() => Stage(new Version(0, 9, 0)));
         Assert.Contains(Releases + "download/v1.2.0/TouhouNCM-1.2.0-Setup-x64.exe", served.Asked);
+
+        byte[] damaged = (byte[])installer.Clone();
+        damaged[damaged.Length - 1] ^= 1;
+        served.Routes[ReleaseUpdater.Latest] = Answer(HttpStatusCode.OK, System.Text.Encoding.UTF8.GetBytes(Release("v1.0.0")));
+        served.Routes[Releases + "download/v1.0.0/TouhouNCM-1.0.0-Setup-x64.exe"] = Answer(HttpStatusCode.InternalServerError);
+        served.Routes[ReleaseUpdater.Mirror + "v1.0.0/TouhouNCM-1.0.0-Setup-x64.exe"] = Answer(HttpStatusCode.OK, damaged);
+        await Assert.ThrowsAnyAsync<Exception>(() => Stage(new Version(0, 9, 0)));
+        Assert.Contains(ReleaseUpdater.Mirror + "v1.0.0/TouhouNCM-1.0.0-Setup-x64.exe", served.Asked);
         Assert.Empty(Directory.GetFiles(directory));
     }
 }
