@@ -19,6 +19,7 @@ using System.Windows.Forms;
 internal static class Launch
 {
     private const string MainPage = "orpheus://orpheus/pub/app.html";
+    internal const string DetachScript = "(()=>{const s=window.__vallatroImmersive;if(s)s.destroy();return 'removed';})()";
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 };
     private static readonly string StatePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vallatro", "NcmImmersive", "session.txt");
     private static readonly string ClientPathFile = Path.Combine(Path.GetDirectoryName(StatePath), "client-path.txt");
@@ -166,7 +167,7 @@ internal static class Launch
 
             DateTime deadline = DateTime.UtcNow.AddSeconds(remove ? 4 : 45);
             string script = remove
-                ? "(()=>{const s=window.__vallatroImmersive;if(s)s.destroy();return 'removed';})()"
+                ? DetachScript
                 : EmbeddedScript();
             while (DateTime.UtcNow < deadline && !player.HasExited)
             {
@@ -369,7 +370,7 @@ internal static class Launch
         return null;
     }
 
-    private async static Task<string> Evaluate(Uri endpoint, string script)
+    internal async static Task<string> Evaluate(Uri endpoint, string script)
     {
         using (var timeout = new CancellationTokenSource(6000))
         using (var socket = new ClientWebSocket())
@@ -416,7 +417,7 @@ internal static class Launch
         return remote.TryGetValue("value", out value) ? value as string : null;
     }
 
-    private static string EmbeddedScript()
+    internal static string EmbeddedScript()
     {
         using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("client.js"), Encoding.UTF8))
             return reader.ReadToEnd();

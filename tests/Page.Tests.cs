@@ -42,18 +42,8 @@ public sealed class StandInClient : IDisposable
         throw new TimeoutException("the stand-in client did not serve its page");
     }
 
-    /// <summary>Evaluates the embedded client.js through Launch.Evaluate, as Launch.Run does.</summary>
-    internal async Task<string> Inject()
-    {
-        string script;
-        using (var reader = new StreamReader(typeof(Launch).Assembly.GetManifestResourceStream("client.js"), Encoding.UTF8)) script = reader.ReadToEnd();
-        using (var socket = new ClientWebSocket())
-        using (var timeout = new CancellationTokenSource(10000))
-        {
-            await socket.ConnectAsync(await Page(), timeout.Token);
-            return await Launch.Evaluate(socket, script, 1, timeout.Token);
-        }
-    }
+    /// <summary>Evaluates the embedded client.js through Launch's own evaluation, as Launch.Run does.</summary>
+    internal async Task<string> Inject() { return await Launch.Evaluate(await Page(), Launch.EmbeddedScript()); }
 
     public void Dispose() { try { process.Kill(); process.WaitForExit(10000); } catch (InvalidOperationException) { } process.Dispose(); }
 }
@@ -105,7 +95,7 @@ public sealed class PageTests : IDisposable
     public async Task TheDetachScriptRemovesThePageScriptAndItsPanel()
     {
         await Connect();
-        Assert.Equal("removed", await Eval("(()=>{const s=window.__vallatroImmersive;if(s)s.destroy();return 'removed';})()"));
+        Assert.Equal("removed", await Eval(Launch.DetachScript));
         Assert.Equal("undefined|true", await Eval("typeof window.__vallatroImmersive+'|'+!document.getElementById('vallatro-immersive-panel')"));
     }
 
