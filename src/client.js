@@ -210,7 +210,7 @@
       const position = element.currentTime * 1000, cues = lyrics.cues ? [...lyrics.cues] : [];
       let index = -1;
       cues.forEach((cue, i) => { if (cue.startTime * 1000 <= position) index = i; });
-      const colors = artworkOf(largest(meta))?.palette || defaultPalette;
+      const colors = palette();
       const look = { font: 'Microsoft YaHei UI', fontSize: 32, translationFontSize: 22, captionScale: 1, composition: 'stacked', lineMode: 2, alignment: 1,
         color: [colors.accent, '#ffffff'], outline: ['#1a1a1a'], outlineEnabled: null, background: null, palette: colors };
       if (element.seeking || element.readyState < 2 || index < 0) return JSON.stringify({ status: 'transient', identity, locked, ...look });
