@@ -35,13 +35,8 @@ internal sealed class ReleaseUpdater : IDisposable
     bool disposed;
     bool preferMirror;
     string phase;
-    Action changed;
 
-    internal event Action Changed
-    {
-        add { Action current = changed, update; do { update = current; Action next = (Action)Delegate.Combine(update, value); current = Interlocked.CompareExchange(ref changed, next, update); } while (!ReferenceEquals(current, update)); }
-        remove { Action current = changed, update; do { update = current; Action next = (Action)Delegate.Remove(update, value); current = Interlocked.CompareExchange(ref changed, next, update); } while (!ReferenceEquals(current, update)); }
-    }
+    internal event Action Changed;
 
     internal ReleaseUpdater()
     {
@@ -171,7 +166,7 @@ internal sealed class ReleaseUpdater : IDisposable
     {
         phase = value;
         latest = tag;
-        if (changed != null) changed();
+        if (Changed != null) Changed();
     }
 
     internal static HttpClient OpenClient(Version version)

@@ -207,13 +207,8 @@ sealed class MiniButton : Control
 /// </summary>
 sealed class MiniSeekBar : Control
 {
-    private Action<long> seekRequested;
-    /// <summary>
-    /// Both events are backed by delegate fields, which the class raises after a null check.
-    /// </summary>
-    public event Action<long> SeekRequested { add { seekRequested = (Action<long>)Delegate.Combine(seekRequested, value); } remove { seekRequested = (Action<long>)Delegate.Remove(seekRequested, value); } }
-    private Action previewChanged;
-    public event Action PreviewChanged { add { previewChanged = (Action)Delegate.Combine(previewChanged, value); } remove { previewChanged = (Action)Delegate.Remove(previewChanged, value); } }
+    public event Action<long> SeekRequested;
+    public event Action PreviewChanged;
     private long position, duration, preview;
     private bool dragging, hovered;
     public long Duration { get { return duration; } }
@@ -263,13 +258,13 @@ sealed class MiniSeekBar : Control
         // coming here even after the pointer leaves the bar.
         if (e.Button != MouseButtons.Left || duration <= 0) return;
         Focus(); dragging = true; Capture = true; preview = At(e.X); Invalidate();
-        if (previewChanged != null) previewChanged();
+        if (PreviewChanged != null) PreviewChanged();
     }
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e); if (!dragging) return;
         // Moves update only the preview; position stays untouched until release.
-        preview = At(e.X); Invalidate(); if (previewChanged != null) previewChanged();
+        preview = At(e.X); Invalidate(); if (PreviewChanged != null) PreviewChanged();
     }
     protected override void OnMouseUp(MouseEventArgs e)
     {
@@ -280,7 +275,7 @@ sealed class MiniSeekBar : Control
         // dragging is cleared before Capture is released, so OnMouseCaptureChanged finds no drag
         // to cancel.
         position = At(e.X); dragging = false; Capture = false; Invalidate();
-        if (seekRequested != null) seekRequested(position);
+        if (SeekRequested != null) SeekRequested(position);
     }
     protected override void OnMouseCaptureChanged(EventArgs e)
     {
@@ -310,7 +305,7 @@ sealed class MiniSeekBar : Control
         position = Math.Max(0, Math.Min(duration, next)); Invalidate(); e.Handled = e.SuppressKeyPress = true;
         // SeekRequested fires first, then PreviewChanged, so listeners reading PreviewPosition see
         // the new value.
-        if (seekRequested != null) seekRequested(position); if (previewChanged != null) previewChanged();
+        if (SeekRequested != null) SeekRequested(position); if (PreviewChanged != null) PreviewChanged();
     }
     protected override void OnPaintBackground(PaintEventArgs e) { }
     protected override void OnPaint(PaintEventArgs e)
