@@ -317,8 +317,8 @@ internal sealed class MiniSession : System.Windows.Forms.ApplicationContext
             }
             memoryReclaimed = true;
             nextMemoryReclaim = DateTime.UtcNow.AddMinutes(5);
-            using (var linkedCancel = new CancellationTokenSource(3000))
-                await connection.ReclaimIdleMemory(linkedCancel.Token);
+            using (var timeout = new CancellationTokenSource(3000))
+                await connection.ReclaimIdleMemory(timeout.Token);
         }
         catch (Exception)
         {

@@ -42,8 +42,8 @@ internal sealed class ReleaseUpdater : IDisposable
     {
         installDir = Path.GetDirectoryName(Application.ExecutablePath);
         cache = Path.Combine(installDir, "updates");
-        Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-        installed = new Version(v.Major, v.Minor, v.Build);
+        Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+        installed = new Version(version.Major, version.Minor, version.Build);
         phase = IsInstalled(installDir) ? "idle" : "portable";
     }
 
@@ -233,7 +233,7 @@ internal sealed class ReleaseUpdater : IDisposable
             {
                 step.CancelAfter(NetworkIdle);
                 using (HttpResponseMessage response = await OpenAsset(http, uri, mirror, step.Token).ConfigureAwait(false))
-                using (CancellationTokenRegistration ready = step.Token.Register(response.Dispose))
+                using (step.Token.Register(response.Dispose))
                 using (Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (FileStream file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {

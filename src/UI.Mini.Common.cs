@@ -40,29 +40,29 @@ sealed class MiniColors
     internal MiniColors(SurfacePalette palette)
     {
         // A null palette returns before any assignment and leaves every initializer value in
-        // place; otherwise every colour below is derived from v's colours and accent.
-        if (palette == null) return; SurfaceColors v = new SurfaceColors(palette);
-        Background = v.Background; Foreground = v.Foreground; Muted = v.Muted;
+        // place; otherwise every colour below is derived from the palette's surface colours and accent.
+        if (palette == null) return; SurfaceColors surface = new SurfaceColors(palette);
+        Background = surface.Background; Foreground = surface.Foreground; Muted = surface.Muted;
         // Both shades keep theme colours but add alpha, 205 for ShadeTop and 228 for ShadeBottom,
         // so ShadeBottom covers more of what lies beneath it.
         ShadeTop = Color.FromArgb(205, Background); ShadeBottom = Color.FromArgb(228, SurfaceColors.Blend(Background, Color.Black, .12f));
         SheenTop = Color.FromArgb(18, Foreground); SheenBottom = Color.FromArgb(3, Foreground);
-        TopEdge = Color.FromArgb(57, v.Accent); Edge = Color.FromArgb(25, v.Accent);
+        TopEdge = Color.FromArgb(57, surface.Accent); Edge = Color.FromArgb(25, surface.Accent);
         Placeholder = SurfaceColors.Blend(Background, Foreground, .1f); PlaceholderInk = Muted;
         ButtonInk = Foreground; ButtonDisabled = SurfaceColors.Blend(Background, Muted, .65f);
         // The play button is the one solid accent fill, and its glyph uses the palette's
         // AccentText rather than Foreground so it is drawn in a colour meant for that fill.
-        PlayFill = v.Accent; PlayPressed = SurfaceColors.Blend(v.Accent, Background, .14f); PlayInk = v.AccentText;
-        PlayDisabled = SurfaceColors.Blend(Background, v.Accent, .18f); PlayDisabledInk = ButtonDisabled;
-        Hover = Color.FromArgb(22, v.Accent); Pressed = Color.FromArgb(36, v.Accent); Focus = v.Accent;
+        PlayFill = surface.Accent; PlayPressed = SurfaceColors.Blend(surface.Accent, Background, .14f); PlayInk = surface.AccentText;
+        PlayDisabled = SurfaceColors.Blend(Background, surface.Accent, .18f); PlayDisabledInk = ButtonDisabled;
+        Hover = Color.FromArgb(22, surface.Accent); Pressed = Color.FromArgb(36, surface.Accent); Focus = surface.Accent;
         // The chained assignment gives the played part, the thumb and the focus outline one accent
         // colour; only the track stays a translucent muted line.
-        ProgressTrack = Color.FromArgb(68, v.Muted); ProgressInk = ProgressThumb = ProgressFocus = v.Accent;
+        ProgressTrack = Color.FromArgb(68, surface.Muted); ProgressInk = ProgressThumb = ProgressFocus = surface.Accent;
         // MenuBackground is assigned here before MenuSelected and MenuSeparator, which are derived
         // from it; reordering would derive them from the initializer value instead.
         MenuBackground = SurfaceColors.Blend(Background, Foreground, .055f); MenuForeground = Foreground; MenuDisabled = ButtonDisabled;
-        MenuBorder = SurfaceColors.Blend(Background, v.Accent, .24f); MenuSelected = SurfaceColors.Blend(MenuBackground, v.Accent, .18f);
-        MenuSeparator = SurfaceColors.Blend(MenuBackground, v.Muted, .2f);
+        MenuBorder = SurfaceColors.Blend(Background, surface.Accent, .24f); MenuSelected = SurfaceColors.Blend(MenuBackground, surface.Accent, .18f);
+        MenuSeparator = SurfaceColors.Blend(MenuBackground, surface.Muted, .2f);
     }
 }
 /// <summary>
