@@ -14,11 +14,11 @@ using System.Text;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
-internal sealed class MiniSession : System.Windows.Forms.ApplicationContext
+internal sealed class MiniSession : ApplicationContext
 {
     private const string StopEvent = @"Local\Vallatro.NcmImmersive.Mini.Stop";
     private const string HostGate = @"Local\Vallatro.NcmImmersive.Mini.Host";
-    internal static async System.Threading.Tasks.Task Start(int pid)
+    internal static async Task Start(int pid)
     {
         var stopBefore = false;
         try

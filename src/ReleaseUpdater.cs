@@ -141,11 +141,10 @@ internal sealed class ReleaseUpdater : IDisposable
         SetState("downloading", "");
         try
         {
-            Func<Task<Prepared>> work = async delegate
+            Prepared prepared = await Task.Run(async delegate
             {
                 using (HttpClient http = OpenClient(installed)) return await Stage(http, installed, cache, operation.Token, mirrorFirst).ConfigureAwait(false);
-            };
-            Prepared prepared = await Task.Run(work);
+            });
             if (!disposed && !operation.IsCancellationRequested)
             {
                 ready = prepared;

@@ -125,7 +125,7 @@ sealed class MiniButton : Control
         // Opaque together with the empty OnPaintBackground means nothing is erased before OnPaint,
         // which covers the whole surface itself; double buffering keeps that from flickering.
         SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.StandardClick | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-        BackColor = Color.FromArgb(18, 27, 41); TabStop = true; Cursor = Cursors.Hand;
+        BackColor = MiniColors.Default.Background; TabStop = true; Cursor = Cursors.Hand;
     }
     protected override void OnMouseEnter(EventArgs e) { hovered = true; Invalidate(); base.OnMouseEnter(e); }
     /// <summary>
@@ -221,7 +221,7 @@ sealed class MiniSeekBar : Control
     {
         AccessibleName = "播放进度"; AccessibleRole = AccessibleRole.Slider;
         SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-        BackColor = Color.FromArgb(18, 27, 41); TabStop = true; Cursor = Cursors.Hand;
+        BackColor = MiniColors.Default.Background; TabStop = true; Cursor = Cursors.Hand;
     }
     public void SetPosition(long current, long total)
     {
