@@ -23,9 +23,7 @@ public sealed class LauncherTests : IDisposable
 
     int Run(params string[] args)
     {
-        string exe = Path.Combine(Output, "TouhouNCM.exe"), line = string.Join(" ", Array.ConvertAll(args, arg => "\"" + arg + "\""));
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        var start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + line : line) { UseShellExecute = false };
+        ProcessStartInfo start = Exe(Path.Combine(Output, "TouhouNCM.exe"), string.Join(" ", Array.ConvertAll(args, arg => "\"" + arg + "\"")));
         start.EnvironmentVariables["HOME"] = home;
         start.EnvironmentVariables.Remove("XDG_DATA_HOME");
         using (Process process = Process.Start(start))
@@ -33,6 +31,13 @@ public sealed class LauncherTests : IDisposable
             Assert.True(process.WaitForExit(60000));
             return process.ExitCode;
         }
+    }
+
+    /// <summary>Starts an exe directly, or through mono when the tests run under Mono.</summary>
+    internal static ProcessStartInfo Exe(string exe, string args)
+    {
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        return new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + args : args) { UseShellExecute = false };
     }
 
     string Client(bool pe = true)

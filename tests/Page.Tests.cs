@@ -27,9 +27,7 @@ public sealed class StandInClient : IDisposable
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start(); Port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cloudmusic.exe"), args = "--remote-debugging-address=127.0.0.1 --remote-debugging-port=" + Port;
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + args : args) { UseShellExecute = false });
+        process = Process.Start(LauncherTests.Exe(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cloudmusic.exe"), "--remote-debugging-address=127.0.0.1 --remote-debugging-port=" + Port));
     }
 
     internal async Task<Uri> Page()
